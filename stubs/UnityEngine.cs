@@ -98,14 +98,12 @@ namespace UnityEngine
         public static int height = 1080;
     }
 
+    /// <summary>Nothing is rendered, so its pixels are not kept.</summary>
     public class Texture2D : Object
     {
-        private readonly Color[] _pixels;
-        private readonly int _width;
+        public Texture2D(int width, int height) { }
 
-        public Texture2D(int width, int height) { _width = width; _pixels = new Color[width * height]; }
-
-        public void SetPixel(int x, int y, Color color) { _pixels[y * _width + x] = color; }
+        public void SetPixel(int x, int y, Color color) { }
         public void Apply() { }
     }
 
