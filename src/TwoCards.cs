@@ -251,26 +251,26 @@ namespace TwoCards
             }
 
             // 2. While the second card is awaited, no card counts as already picked.
-            ok += P(h, typeof(GameplayData), "RunModifier_AlreadyPicked", null, "AlreadyPicked_Postfix");
+            ok += PatchByName(h, typeof(GameplayData), "RunModifier_AlreadyPicked", null, "AlreadyPicked_Postfix");
 
             // 3. SetCurrent bookkeeping: a second pick.
-            ok += P(h, typeof(GameplayData), "RunModifier_SetCurrent", "SetCurrent_Prefix", "SetCurrent_Postfix");
+            ok += PatchByName(h, typeof(GameplayData), "RunModifier_SetCurrent", "SetCurrent_Prefix", "SetCurrent_Postfix");
 
             // 4. The deck boxes: the first card can't be picked again as the second one.
-            ok += P(h, typeof(DeckBoxUI), "CanPickCard", null, "CanPickCard_Postfix");
+            ok += PatchByName(h, typeof(DeckBoxUI), "CanPickCard", null, "CanPickCard_Postfix");
 
             // 5. Card animations play for either card.
-            ok += P(h, typeof(RunModifierScript), "TriggerAnimation_IfEquipped", "TriggerAnim_Prefix", null);
+            ok += PatchByName(h, typeof(RunModifierScript), "TriggerAnimation_IfEquipped", "TriggerAnim_Prefix", null);
 
             // 6. Re-establish the second card after a save is loaded.
-            ok += P(h, typeof(GameplayData), "Load_Format", null, "Load_Postfix");
+            ok += PatchByName(h, typeof(GameplayData), "Load_Format", null, "Load_Postfix");
 
             // 7. A win credited to the primary card is credited to the second card too.
-            ok += P(h, typeof(Data.GameData), "RunModifier_WonTimes_Set", null, "WonTimes_Postfix");
-            ok += P(h, typeof(Data.GameData), "RunModifier_WonTimesHARDCORE_Set", null, "WonTimesHardcore_Postfix");
+            ok += PatchByName(h, typeof(Data.GameData), "RunModifier_WonTimes_Set", null, "WonTimes_Postfix");
+            ok += PatchByName(h, typeof(Data.GameData), "RunModifier_WonTimesHARDCORE_Set", null, "WonTimesHardcore_Postfix");
 
             // 8. Leaderboard.
-            ok += P(h, typeof(GameplayData), "SeedIsVerifiable", null, "Verifiable_Postfix");
+            ok += PatchByName(h, typeof(GameplayData), "SeedIsVerifiable", null, "Verifiable_Postfix");
 
             // 9. Journal.
             MethodInfo statsT = typeof(Patches).GetMethod("StatsTitle_Transpiler", BindingFlags.Static | BindingFlags.NonPublic);
@@ -289,7 +289,7 @@ namespace TwoCards
         /// success, and 0 if the method is missing or patching throws, so Apply can sum the
         /// results.
         /// </summary>
-        private static int P(Harmony h, Type t, string method, string prefix, string postfix)
+        private static int PatchByName(Harmony h, Type t, string method, string prefix, string postfix)
         {
             try
             {
