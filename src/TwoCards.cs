@@ -315,9 +315,9 @@ namespace TwoCards
         // Transpiler: rewrite every card check IN the game's own code.
         //
         // Three shapes are handled:
-        //     A  local = RunModifier_GetCurrent();  ... local == X   -> Pick(X)
-        //     B  this.field = RunModifier_GetCurrent(); ... this.field == X -> Pick(X)
-        //     C  RunModifier_GetCurrent() == X                       -> Pick(X)
+        //     1  local = RunModifier_GetCurrent();  ... local == X   -> Pick(X)
+        //     2  this.field = RunModifier_GetCurrent(); ... this.field == X -> Pick(X)
+        //     3  RunModifier_GetCurrent() == X                       -> Pick(X)
         // ------------------------------------------------------------------
 
         private static bool IsLdcI4(CodeInstruction ci, out int k)
