@@ -34,9 +34,7 @@ while ((line = Console.ReadLine()) != null)
         case "pick/1":
             DeckBoxUI box = DeckBoxUI.instance;
             if (box == null) { Console.WriteLine("No deck box is open: start a run first."); break; }
-            box.Navigate(card);
-            if (!box.CanPickCard()) { Console.WriteLine(card + " can't be taken."); break; }
-            GameplayData.RunModifier_SetCurrent(card, true);
+            if (!box.Pick(card)) { Console.WriteLine(card + " can't be taken."); break; }
             Console.WriteLine("Took " + card + ". Current card: " + GameplayData.RunModifier_GetCurrent() +
                               (DeckBoxUI.IsPickingCard(true) ? ". The deck box stays open." : ". The deck box closes."));
             break;

@@ -181,8 +181,14 @@ public class DeckBoxUI
         for (int i = 1; i <= 26; i++) _cardsList.Add(new CardScript { identifier = (Identifier)i });
     }
 
-    /// <summary>The player moves the selection onto a card.</summary>
-    public void Navigate(Identifier card) { cardNavigationIndex = _cardsList.FindIndex(c => c.identifier == card); }
+    /// <summary>The player moves the selection onto a card and takes it, if it can be taken.</summary>
+    public bool Pick(Identifier card)
+    {
+        cardNavigationIndex = _cardsList.FindIndex(c => c.identifier == card);
+        if (!CanPickCard()) return false;
+        GameplayData.RunModifier_SetCurrent(card, true);
+        return true;
+    }
 
     public bool CanPickCard() { return !GameplayData.RunModifier_AlreadyPicked(); }
 

@@ -48,10 +48,7 @@ namespace TwoCards.Tests
         /// <summary>The player takes a card in the deck box, if it can be taken.</summary>
         internal static bool Pick(Identifier card)
         {
-            DeckBoxUI.instance.Navigate(card);
-            if (!DeckBoxUI.instance.CanPickCard()) return false;
-            GameplayData.RunModifier_SetCurrent(card, true);
-            return true;
+            return DeckBoxUI.instance.Pick(card);
         }
 
         /// <summary>A new run with both cards picked.</summary>
